@@ -3,7 +3,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using Multipixel_PbS_Reader;
 using Multipixel_PbS_Reader.Properties;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
