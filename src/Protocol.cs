@@ -243,11 +243,9 @@ namespace Multipixel_PbS_Reader
                 {
                     ratioRefOp[i] = RefCalMeasurement[i] / OpenPortCalMeasurement[i];
                 }
-            }
 
-            // This runs even when the check above fails, so the previous ratios (possibly empty)
-            // are written back unchanged.
-            SaveRatioRefOp();
+                SaveRatioRefOp();
+            }
         }
 
         /// <summary>
@@ -267,14 +265,14 @@ namespace Multipixel_PbS_Reader
         /// </summary>        
         public void LoadRatioRefOp()
         {
-            string[] words = Properties.Settings.Default.Ratio_RefOp.Split(';');
+            string[] words = Properties.Settings.Default.Ratio_RefOp.Split(';', StringSplitOptions.RemoveEmptyEntries);
 
             ratioRefOp = new double[words.Length];
 
             for (int i = 0; i < words.Length; i++)
             {
                 // TryParse leaves 0 for any entry it cannot read, and the array length follows the
-                // number of ';'-separated parts.
+                // number of non-empty ';'-separated parts.
                 double.TryParse(words[i], out ratioRefOp[i]);
             }
         }
@@ -322,7 +320,7 @@ namespace Multipixel_PbS_Reader
                     x = Enumerable.Range(1, y.Length).Select(i => Convert.ToDouble(i)).ToArray();
 
                 xlabel = "Pixel";
-                ylabel = "Absorbance";
+                ylabel = Properties.Settings.Default.Spectroscopy_absorbance ? "Absorbance" : "Transmittance";
                 device = "Multipixel";
                 timestamp = DateTime.UtcNow;
                 user = Environment.UserName;

@@ -40,8 +40,14 @@ namespace Multipixel_PbS_Reader.Tests
             Assert.False(Session(0, new double[] { 100, 100 }, new double[] { 149, 1100 }).CheckCalibration());
             Assert.True(Session(1, new double[] { 100, 1 }, new double[] { }).CheckCalibration());
             Assert.False(Session(1, new double[] { 100, 0 }, new double[] { }).CheckCalibration());
-            // Mode 2 passes once a ratio is loaded, see AddMeasurementEvaluatesEachMode.
-            Assert.False(Session(2, new double[] { 100, 100 }, new double[] { 300, 300 }).CheckCalibration());
+            // Mode 2 passes once a ratio is loaded, see AddMeasurementEvaluatesEachMode; an empty stored one is none.
+            Spectrometry ratio = Session(2, new double[] { 100, 100 }, new double[] { 300, 300 });
+            Assert.False(ratio.CheckCalibration());
+            string stored = Settings.Default.Ratio_RefOp;
+            Settings.Default.Ratio_RefOp = "";
+            ratio.LoadRatioRefOp();
+            Settings.Default.Ratio_RefOp = stored;
+            Assert.False(ratio.CheckCalibration());
         }
 
         [Theory]
@@ -84,6 +90,8 @@ namespace Multipixel_PbS_Reader.Tests
             try
             {
                 Session(0, new double[] { 100, 200 }, new double[] { 300, 1000 }).CalcRatioRefOp();
+                // An insufficient calibration leaves the stored ratio as it is.
+                Session(0, new double[] { 100, 200 }, new double[] { 100, 200 }).CalcRatioRefOp();
                 Settings.Default.Reload();
 
                 Spectrometry later = Session(2, new double[] { 100, 100 }, new double[] { });
@@ -103,20 +111,21 @@ namespace Multipixel_PbS_Reader.Tests
         {
             Spectrometry session = Session(1, new double[] { 100, 100, 100 }, new double[] { 1, 2, 3 });
             session.temperature = 21.5;
+            Spectrometry.SpectrumFile file = null;
             WithAbsorbance(false, () =>
             {
                 session.AddMeasurement(new double[] { 150, 150, 150 });
                 session.AddMeasurement(new double[] { 150, 250, 400 });
+                file = new Spectrometry.SpectrumFile("Sample", session);
             });
 
-            var file = new Spectrometry.SpectrumFile("Sample", session);
             Assert.Equal("Sample" + file.timestamp.ToString("_yyyy-MM-dd_HH-mm-ss"), file.getFilename());
             Assert.Equal(DateTimeKind.Utc, file.timestamp.Kind);
 
             JObject json = JObject.Parse(JsonConvert.SerializeObject(file));
             Assert.Equal(new double[] { 1, 2, 3 }, json["x"].ToObject<double[]>());
             Assert.Equal(new double[] { 0.5, 1.5, 3 }, json["y"].ToObject<double[]>());
-            Assert.Equal(new[] { "Pixel", "Absorbance", file.filename, "Sample" },
+            Assert.Equal(new[] { "Pixel", "Transmittance", file.filename, "Sample" },
                 new[] { "xlabel", "ylabel", "filename", "sample" }.Select(key => (string)json[key]));
             JToken meta = json["meta"];
             Assert.Equal(new double[] { 100, 100, 100 }, meta["openPortCalMeasurement"].ToObject<double[]>());
