@@ -27,6 +27,17 @@ namespace Multipixel_PbS_Reader.Tests
             finally { Settings.Default["Spectroscopy_absorbance"] = before; }
         }
 
+        /// <summary>
+        /// Loads the given stored ratio into the session, and puts the setting back.
+        /// </summary>
+        private static void LoadRatio(Spectrometry session, string ratio)
+        {
+            string stored = Settings.Default.Ratio_RefOp;
+            Settings.Default.Ratio_RefOp = ratio;
+            session.LoadRatioRefOp();
+            Settings.Default.Ratio_RefOp = stored;
+        }
+
         [Fact]
         public void ProtocolTicksFollowDefaultSampleFrequency()
         {
@@ -43,10 +54,7 @@ namespace Multipixel_PbS_Reader.Tests
             // Mode 2 passes once a ratio is loaded, see AddMeasurementEvaluatesEachMode; an empty stored one is none.
             Spectrometry ratio = Session(2, new double[] { 100, 100 }, new double[] { 300, 300 });
             Assert.False(ratio.CheckCalibration());
-            string stored = Settings.Default.Ratio_RefOp;
-            Settings.Default.Ratio_RefOp = "";
-            ratio.LoadRatioRefOp();
-            Settings.Default.Ratio_RefOp = stored;
+            LoadRatio(ratio, "");
             Assert.False(ratio.CheckCalibration());
         }
 
@@ -67,10 +75,7 @@ namespace Multipixel_PbS_Reader.Tests
                 Assert.Equal(new[] { result(0.5), result(1) }, open.MeasurementList.Single());
 
                 Spectrometry ratio = Session(2, new double[] { 100, 100 }, new double[] { });
-                string stored = Settings.Default.Ratio_RefOp;
-                Settings.Default.Ratio_RefOp = "3;3";
-                ratio.LoadRatioRefOp();
-                Settings.Default.Ratio_RefOp = stored;
+                LoadRatio(ratio, "3;3");
                 ratio.AddMeasurement(new double[] { 300, 200 });
                 Assert.Equal(new[] { result(1), result(0.5) }, ratio.MeasurementList.Single());
 
