@@ -22,7 +22,7 @@ namespace Multipixel_PbS_Reader
         /// 100,000 ticks (10 ms) between records. The integer division truncates, and a setting of
         /// 0 makes the type initializer throw.
         /// </summary>
-        public static readonly long protocol_Ticks = 10000000 /protocol_SampleFrequency; // number of ticks between two records to compute timestamps, see .NET doc
+        public static readonly long protocol_Ticks = TimeSpan.TicksPerSecond / protocol_SampleFrequency; // number of ticks between two records to compute timestamps, see .NET doc
 
         /// <summary>
         /// This is the first byte after the 4-byte header.
